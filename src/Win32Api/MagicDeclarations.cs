@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Runtime.InteropServices;
 
 namespace Ipv4RTTDetector.Win32Api
@@ -23,6 +24,58 @@ namespace Ipv4RTTDetector.Win32Api
         public uint remoteAddr;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
         public byte[] remotePort;
+    }
+    //https://learn.microsoft.com/en-us/windows/win32/api/tcpmib/ns-tcpmib-mib_tcprow_owner_pid
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MibTcprowOwnerPid
+    {
+        public uint state;
+        public uint localAddr;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        public byte[] localPort;
+        public uint remoteAddr;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        public byte[] remotePort;
+        public uint owningPid;
+
+        public uint ProcessId => owningPid;
+        public IPAddress LocalAddress => new IPAddress(localAddr);
+        public IPAddress RemoteAddress => new IPAddress(remoteAddr);
+        /// <summary>
+        /// The port number is in network byte order in the first two bytes.
+        /// </summary>
+        public int LocalPort => (localPort[0] << 8) | localPort[1];
+        public int RemotePort => (remotePort[0] << 8) | remotePort[1];
+        public MibTcpState State => (MibTcpState)state;
+    }
+    //https://learn.microsoft.com/en-us/windows/win32/api/tcpmib/ne-tcpmib-mib_tcp_state
+    public enum MibTcpState
+    {
+        MibTcpStateEstab = 5,
+    }
+    //https://learn.microsoft.com/en-us/windows/win32/api/iprtrmib/ne-iprtrmib-tcp_table_class
+    public enum TcpTableClass
+    {
+        TCP_TABLE_OWNER_PID_ALL = 5,
+    }
+    //https://learn.microsoft.com/en-us/windows/win32/api/tcpestats/ne-tcpestats-tcp_estats_type
+    public enum TcpEstatsType
+    {
+        TcpConnectionEstatsPath = 3,
+    }
+    //https://learn.microsoft.com/en-us/windows/win32/api/tcpestats/ns-tcpestats-tcp_estats_path_rod_v0
+    /// <summary>
+    /// 40 ULONGs; only the three that the program reads are named.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 160)]
+    public struct TcpEstatsPathRodV0
+    {
+        [FieldOffset(104)]
+        public uint SampleRtt;
+        [FieldOffset(116)]
+        public uint MaxRtt;
+        [FieldOffset(120)]
+        public uint MinRtt;
     }
     //https://msdn.microsoft.com/en-us/library/aa366921(v=VS.85).aspx
     [StructLayout(LayoutKind.Sequential)]
