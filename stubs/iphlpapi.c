@@ -25,7 +25,7 @@
 
 /* MIB_TCPROW: addresses in network byte order, a port's number big-endian in its first two bytes. */
 typedef struct { uint32_t state, localAddr; uint8_t localPort[4]; uint32_t remoteAddr; uint8_t remotePort[4]; } TcpRow;
-/* MIB_TCPROW_OWNER_PID, with the socket's inode kept beside it while the table is built. */
+/* MIB_TCPROW_OWNER_PID; an entry keeps the socket's inode beside it while the table is built. */
 typedef struct { TcpRow row; uint32_t owningPid; } TcpRowOwnerPid;
 struct entry { TcpRowOwnerPid r; unsigned long inode; };
 

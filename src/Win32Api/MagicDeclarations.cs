@@ -36,9 +36,8 @@ namespace Ipv4RTTDetector.Win32Api
         public uint remoteAddr;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
         public byte[] remotePort;
-        public uint owningPid;
+        public uint ProcessId;
 
-        public uint ProcessId => owningPid;
         public IPAddress LocalAddress => new IPAddress(localAddr);
         public IPAddress RemoteAddress => new IPAddress(remoteAddr);
         /// <summary>
