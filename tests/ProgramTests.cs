@@ -99,72 +99,51 @@ namespace Ipv4RTTDetector.Tests
         [Fact]
         public void WatchesProcessByIdAtDefaultInterval()
         {
-            var listener = Listen("127.0.0.2");
-            try
-            {
-                using var child = Python(Connect("s", "127.0.0.3", listener));
-                child.NextLine(5000);
-                using var program = RunProgram(child.Id.ToString());
-                var figures = program.NextFigures(6000);
-                Assert.True(figures[0] >= 1);
-                Assert.True(figures[1] <= figures[0]);
-                Assert.Equal(40, figures[2]);
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            using var listener = Listen("127.0.0.2");
+            using var child = Python(Connect("s", "127.0.0.3", listener));
+            child.NextLine(5000);
+            using var program = RunProgram(child.Id.ToString());
+            var figures = program.NextFigures(6000);
+            Assert.True(figures[0] >= 1);
+            Assert.True(figures[1] <= figures[0]);
+            Assert.Equal(40, figures[2]);
         }
 
         [Fact]
         public void FollowsLocalProxyHopAtGivenInterval()
         {
-            var server = Listen("127.0.0.2", 443);
-            try
-            {
-                using var proxy = Python("l = socket.socket(); l.bind(('127.0.0.1', 0)); l.listen(); print(l.getsockname()[1], flush=True)\n" +
-                                         "a, _ = l.accept(); o = socket.socket(); o.bind(('127.0.0.3', 0)); o.connect(('127.0.0.2', 443))");
-                var proxyPort = proxy.NextLine(5000);
-                using var client = Python($"s = socket.create_connection(('127.0.0.1', {proxyPort}))");
-                client.NextLine(5000);
-                proxy.NextLine(5000);
-                using var program = RunProgram(client.Id.ToString(), "250");
-                program.NextLine(4000);
-                var watch = Stopwatch.StartNew();
-                program.NextLine(2000);
-                program.NextLine(2000);
-                Assert.InRange(watch.ElapsedMilliseconds, 350, 1500);
-            }
-            finally
-            {
-                server.Stop();
-            }
+            using var server = Listen("127.0.0.2", 443);
+            using var proxy = Python("l = socket.socket(); l.bind(('127.0.0.1', 0)); l.listen(); print(l.getsockname()[1], flush=True)\n" +
+                                     "a, _ = l.accept(); o = socket.socket(); o.bind(('127.0.0.3', 0)); o.connect(('127.0.0.2', 443))");
+            var proxyPort = proxy.NextLine(5000);
+            using var client = Python($"s = socket.create_connection(('127.0.0.1', {proxyPort}))");
+            client.NextLine(5000);
+            proxy.NextLine(5000);
+            using var program = RunProgram(client.Id.ToString(), "250");
+            program.NextLine(4000);
+            var watch = Stopwatch.StartNew();
+            program.NextLine(2000);
+            program.NextLine(2000);
+            Assert.InRange(watch.ElapsedMilliseconds, 350, 1500);
         }
 
         [Fact]
         public void WatchesConnectionByRemoteAddress()
         {
-            var listener = Listen("127.0.0.4");
-            try
+            using var listener = Listen("127.0.0.4");
+            using var client = new TcpClient(AddressFamily.InterNetwork);
+            client.Connect((IPEndPoint)listener.LocalEndpoint);
+            // Closed before the client, so that no TIME_WAIT row with this remote address stays.
+            using var accepted = listener.AcceptTcpClient();
+            using var program = RunProgram("1", "200", "127.0.0.4");
+            var samples = new System.Collections.Generic.List<int>();
+            for (var i = 0; i < 4; i++)
             {
-                using var client = new TcpClient(AddressFamily.InterNetwork);
-                client.Connect((IPEndPoint)listener.LocalEndpoint);
-                // Closed before the client, so that no TIME_WAIT row with this remote address stays.
-                using var accepted = listener.AcceptTcpClient();
-                using var program = RunProgram("1", "200", "127.0.0.4");
-                var samples = new System.Collections.Generic.List<int>();
-                for (var i = 0; i < 4; i++)
-                {
-                    var figures = program.NextFigures(i == 0 ? 4000 : 1000);
-                    samples.Add(figures[0]);
-                    Assert.True(figures[0] >= 1);
-                    Assert.Equal(samples.Min(), figures[1]);
-                    Assert.Equal(i == 0 ? 40 : samples.Max() - samples.Min(), figures[2]);
-                }
-            }
-            finally
-            {
-                listener.Stop();
+                var figures = program.NextFigures(i == 0 ? 4000 : 1000);
+                samples.Add(figures[0]);
+                Assert.True(figures[0] >= 1);
+                Assert.Equal(samples.Min(), figures[1]);
+                Assert.Equal(i == 0 ? 40 : samples.Max() - samples.Min(), figures[2]);
             }
         }
 
@@ -181,26 +160,18 @@ namespace Ipv4RTTDetector.Tests
         [Fact]
         public void PrefersDirectConnectionToListedServer()
         {
-            var other = Listen("127.0.0.2");
-            var listed = Listen("127.0.0.6");
-            try
-            {
-                // The unlisted connection sorts first, by its local address.
-                using var child = Python(Connect("s", "127.0.0.3", other) + "\n" + Connect("t", "127.0.0.5", listed));
-                child.NextLine(5000);
-                ProgramSettings.Instance.TeraServersIpAddresses = new[] { IPAddress.Parse("127.0.0.6") };
-                ProgramSettings.Instance.ProcessUid = child.Id;
-                var flags = BindingFlags.NonPublic | BindingFlags.Static;
-                typeof(Program).GetMethod("RecheckProcess", flags).Invoke(null, null);
-                var chosen = (MibTcprowOwnerPid)typeof(Program).GetField("_tcprowOwnerPid", flags).GetValue(null);
-                Assert.Equal(IPAddress.Parse("127.0.0.6"), chosen.RemoteAddress);
-                Assert.Equal(((IPEndPoint)listed.LocalEndpoint).Port, chosen.RemotePort);
-            }
-            finally
-            {
-                other.Stop();
-                listed.Stop();
-            }
+            using var other = Listen("127.0.0.2");
+            using var listed = Listen("127.0.0.6");
+            // The unlisted connection sorts first, by its local address.
+            using var child = Python(Connect("s", "127.0.0.3", other) + "\n" + Connect("t", "127.0.0.5", listed));
+            child.NextLine(5000);
+            ProgramSettings.Instance.TeraServersIpAddresses = new[] { IPAddress.Parse("127.0.0.6") };
+            ProgramSettings.Instance.ProcessUid = child.Id;
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(Program).GetMethod("RecheckProcess", flags).Invoke(null, null);
+            var chosen = (MibTcprowOwnerPid)typeof(Program).GetField("_tcprowOwnerPid", flags).GetValue(null);
+            Assert.Equal(IPAddress.Parse("127.0.0.6"), chosen.RemoteAddress);
+            Assert.Equal(((IPEndPoint)listed.LocalEndpoint).Port, chosen.RemotePort);
         }
 
         [Fact]
