@@ -176,10 +176,14 @@ namespace Ipv4RTTDetector
         /// <summary>
         /// Follows loopback hops from a row towards a row with a non-local endpoint, moving to the
         /// process at the far end of each hop. Returns the input row, or a row still local at one
-        /// end, when no hop leads out.
+        /// end, when no hop leads out, as when the chain comes back to a row already on it.
         /// </summary>
-        private static MibTcprowOwnerPid FindProcessRedirectOwner(MibTcprowOwnerPid owner, List<MibTcprowOwnerPid> tcp_connetions)
+        private static MibTcprowOwnerPid FindProcessRedirectOwner(MibTcprowOwnerPid owner, List<MibTcprowOwnerPid> tcp_connetions, List<MibTcprowOwnerPid> visited = null)
         {
+            visited = visited ?? new List<MibTcprowOwnerPid>();
+            if (visited.Contains(owner))
+                return owner;
+            visited.Add(owner);
             if (IsLoopback(owner.LocalAddress) && IsLoopback(owner.RemoteAddress))
             {
                 var isLoopbacked = false;
@@ -213,7 +217,7 @@ namespace Ipv4RTTDetector
                         // both differ from the hop's.
                         if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == tmp.ProcessId) && (tcprow.LocalPort != tmp.LocalPort) && (tcprow.RemotePort != tmp.RemotePort))
                         {
-                            return FindProcessRedirectOwner(tcprow, tcp_connetions);
+                            return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
                         }
                     }
                 }
@@ -228,7 +232,7 @@ namespace Ipv4RTTDetector
                     // remote address.
                     if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.LocalAddress.ToString() == owner.RemoteAddress.ToString()))
                     {
-                        return FindProcessRedirectOwner(tcprow, tcp_connetions);
+                        return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
                     }
                 }
             }
@@ -252,7 +256,7 @@ namespace Ipv4RTTDetector
                     {
                         if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == owner.ProcessId) && (IsLoopback(tcprow.LocalAddress)) && (IsLoopback(tcprow.RemoteAddress)))
                         {
-                            return FindProcessRedirectOwner(tcprow, tcp_connetions);
+                            return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
                         }
                     }
                 }

@@ -96,11 +96,17 @@ namespace Ipv4RTTDetector.Tests
             return listener;
         }
 
-        [Fact]
-        public void WatchesProcessByIdAtDefaultInterval()
+        [Theory]
+        [InlineData("")]
+        // A listener of the process, which leads to no hop, sorts before its outward connection.
+        [InlineData("l = socket.socket(); l.bind(('0.0.0.0', 0)); l.listen()")]
+        // The process and a forked one hold a loopback connection each way, with no listener left.
+        [InlineData("import os\nla = socket.socket(); la.bind(('127.0.0.1', 0)); la.listen(); lb = socket.socket(); lb.bind(('127.0.0.1', 0)); lb.listen()\n" +
+                    "own, other = (la, lb) if os.fork() else (lb, la)\nt = socket.create_connection(other.getsockname()); a, _ = own.accept(); la.close(); lb.close()")]
+        public void WatchesProcessByIdAtDefaultInterval(string loopbackRows)
         {
             using var listener = Listen("127.0.0.2");
-            using var child = Python(Connect("s", "127.0.0.3", listener));
+            using var child = Python(loopbackRows + "\n" + Connect("s", "127.0.0.3", listener));
             child.NextLine(5000);
             using var program = RunProgram(child.Id.ToString());
             var figures = program.NextFigures(6000);
