@@ -150,6 +150,7 @@ namespace Ipv4RTTDetector
                     _jitter = _measurementsPing.Max() - _measurementsPing.Min();
                     _minPing = _measurementsPing.Min();
                     _measurementsPing.Clear();
+                    _measurementsPing.Push((int)rod.SampleRtt);
                 }
                 // One CSV line: latest sample, window minimum, jitter, in ms.
                 Console.WriteLine($"{rod.SampleRtt},{_minPing},{_jitter}");
