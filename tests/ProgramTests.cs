@@ -52,6 +52,8 @@ namespace Ipv4RTTDetector.Tests
                 return line;
             }
 
+            public int QueuedLines => _lines.Count;
+
             public int[] NextFigures(int timeoutMs) => NextLine(timeoutMs).Split(',').Select(int.Parse).ToArray();
 
             public string ErrorsAfterExit()
@@ -127,10 +129,10 @@ namespace Ipv4RTTDetector.Tests
             proxy.NextLine(5000);
             using var program = RunProgram(client.Id.ToString(), "250");
             program.NextLine(4000);
-            var watch = Stopwatch.StartNew();
-            program.NextLine(2000);
-            program.NextLine(2000);
-            Assert.InRange(watch.ElapsedMilliseconds, 350, 1500);
+            // Lines are counted, not timed, since a busy machine can hold back ticks and then run
+            // them together: 2 s hold about 8 ticks at 250 ms and 2 at the default 1000 ms.
+            System.Threading.Thread.Sleep(2000);
+            Assert.InRange(program.QueuedLines, 5, 12);
         }
 
         [Fact]
