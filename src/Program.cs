@@ -179,7 +179,7 @@ namespace Ipv4RTTDetector
         /// process at the far end of each hop. Returns the input row, or a row still local at one
         /// end, when no hop leads out, as when the chain comes back to a row already on it.
         /// </summary>
-        private static MibTcprowOwnerPid FindProcessRedirectOwner(MibTcprowOwnerPid owner, List<MibTcprowOwnerPid> tcp_connetions, List<MibTcprowOwnerPid> visited = null)
+        private static MibTcprowOwnerPid FindProcessRedirectOwner(MibTcprowOwnerPid owner, List<MibTcprowOwnerPid> tcpConnections, List<MibTcprowOwnerPid> visited = null)
         {
             visited = visited ?? new List<MibTcprowOwnerPid>();
             if (visited.Contains(owner))
@@ -188,76 +188,76 @@ namespace Ipv4RTTDetector
             if (IsLoopback(owner.LocalAddress) && IsLoopback(owner.RemoteAddress))
             {
                 var isLoopbacked = false;
-                var tmp = owner;
+                var hop = owner;
                 // Later matches overwrite earlier ones, so the last qualifying row in table order
                 // wins.
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     if (IsValidIp(tcprow.RemoteAddress))
                         if ((owner.LocalPort + 1 == tcprow.RemotePort) || (owner.RemotePort == tcprow.LocalPort))
                         {
                             isLoopbacked = true;
-                            tmp = tcprow;
+                            hop = tcprow;
                         }
                 }
-                if ((isLoopbacked) && (IsLoopback(tmp.LocalAddress) && IsLoopback(tmp.RemoteAddress)))
+                if ((isLoopbacked) && (IsLoopback(hop.LocalAddress) && IsLoopback(hop.RemoteAddress)))
                 {
-                    foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                    foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                     {
                         // In the process on the far side of the hop, a non-local connection to
                         // port 443 is preferred.
-                        if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == tmp.ProcessId) && (!IsLoopback(tcprow.LocalAddress)) && (!IsLoopback(tcprow.RemoteAddress)) && (tcprow.RemotePort == 443))
+                        if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == hop.ProcessId) && (!IsLoopback(tcprow.LocalAddress)) && (!IsLoopback(tcprow.RemoteAddress)) && (tcprow.RemotePort == 443))
                         {
                             GetPing(tcprow);
                             return tcprow;
                         }
                     }
-                    foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                    foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                     {
                         // Otherwise recurse from another connection of that process whose ports
                         // both differ from the hop's.
-                        if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == tmp.ProcessId) && (tcprow.LocalPort != tmp.LocalPort) && (tcprow.RemotePort != tmp.RemotePort))
+                        if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == hop.ProcessId) && (tcprow.LocalPort != hop.LocalPort) && (tcprow.RemotePort != hop.RemotePort))
                         {
-                            return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
+                            return FindProcessRedirectOwner(tcprow, tcpConnections, visited);
                         }
                     }
                 }
                 else
-                    owner = tmp;
+                    owner = hop;
             }
             if (IsLoopback(owner.LocalAddress))
             {
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     // Local end is loopback: move to the row whose local address equals this row's
                     // remote address.
                     if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.LocalAddress.ToString() == owner.RemoteAddress.ToString()))
                     {
-                        return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
+                        return FindProcessRedirectOwner(tcprow, tcpConnections, visited);
                     }
                 }
             }
             if (IsLoopback(owner.RemoteAddress))
             {
                 var isFound = false;
-                var tmp = new MibTcprowOwnerPid();
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                var nonLocal = new MibTcprowOwnerPid();
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == owner.ProcessId) && (!IsLoopback(tcprow.LocalAddress)) && (!IsLoopback(tcprow.RemoteAddress)))
                     {
-                        tmp = tcprow;
+                        nonLocal = tcprow;
                         isFound = true;
                     }
                 }
                 if (isFound)
-                    owner = tmp;
+                    owner = nonLocal;
                 else
                 {
-                    foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                    foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                     {
                         if ((IsValidIp(tcprow.RemoteAddress)) && (tcprow.ProcessId == owner.ProcessId) && (IsLoopback(tcprow.LocalAddress)) && (IsLoopback(tcprow.RemoteAddress)))
                         {
-                            return FindProcessRedirectOwner(tcprow, tcp_connetions, visited);
+                            return FindProcessRedirectOwner(tcprow, tcpConnections, visited);
                         }
                     }
                 }
@@ -266,14 +266,14 @@ namespace Ipv4RTTDetector
         }
         private static void RecheckProcess()
         {
-            var tcp_connetions = TcpStatsGather.GetAllTcpConnections();
+            var tcpConnections = TcpStatsGather.GetAllTcpConnections();
             // An empty table, also what a failed query gives, just waits for the next tick.
-            if (tcp_connetions.Count <= 0) return;
+            if (tcpConnections.Count <= 0) return;
             if (ProgramSettings.Instance.RemoteAddress.ToString() != "0.0.0.0")
             {
                 // No return here, so the last row with that remote address is kept, whatever its
                 // process or state.
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     var tmp1 = new IPAddress(tcprow.remoteAddr);
                     if (ProgramSettings.Instance.RemoteAddress.ToString() == tmp1.ToString())
@@ -289,7 +289,7 @@ namespace Ipv4RTTDetector
             }
             else
             {
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     // First pass: an established connection of the process straight to a listed
                     // server.
@@ -304,14 +304,14 @@ namespace Ipv4RTTDetector
                 }
                 // Second pass: any row of the process whose redirect chain ends with both ends
                 // non-local.
-                foreach (MibTcprowOwnerPid tcprow in tcp_connetions)
+                foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
                     if ((long)tcprow.ProcessId == ProgramSettings.Instance.ProcessUid)
                     {
-                        var tmp = FindProcessRedirectOwner(tcprow, tcp_connetions);
-                        if (!IsLoopback(tmp.LocalAddress) && (!IsLoopback(tmp.RemoteAddress)))
+                        var redirectOwner = FindProcessRedirectOwner(tcprow, tcpConnections);
+                        if (!IsLoopback(redirectOwner.LocalAddress) && (!IsLoopback(redirectOwner.RemoteAddress)))
                         {
-                            _tcprowOwnerPid = tmp;
+                            _tcprowOwnerPid = redirectOwner;
                             TcpStatsGather.SetConfiguration(_tcprowOwnerPid, true);
                             _processCheckTimer.Stop();
                             _pingCheckTimer.Start();
