@@ -275,8 +275,7 @@ namespace Ipv4RTTDetector
                 // process or state.
                 foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
-                    var tmp1 = new IPAddress(tcprow.remoteAddr);
-                    if (ProgramSettings.Instance.RemoteAddress.ToString() == tmp1.ToString())
+                    if (ProgramSettings.Instance.RemoteAddress.ToString() == tcprow.RemoteAddress.ToString())
                     {
                         _tcprowOwnerPid = tcprow;
                         // Path statistics must be on for the row before GetPerTcpConnectionEStats
@@ -293,7 +292,7 @@ namespace Ipv4RTTDetector
                 {
                     // First pass: an established connection of the process straight to a listed
                     // server.
-                    if (((long)tcprow.ProcessId == ProgramSettings.Instance.ProcessUid) && (tcprow.State == MibTcpState.MibTcpStateEstab) && (ProgramSettings.Instance.TeraServersIpAddresses.Contains(new IPAddress(tcprow.remoteAddr))))
+                    if ((tcprow.ProcessId == ProgramSettings.Instance.ProcessUid) && (tcprow.State == MibTcpState.MibTcpStateEstab) && (ProgramSettings.Instance.TeraServersIpAddresses.Contains(new IPAddress(tcprow.remoteAddr))))
                     {
                         _tcprowOwnerPid = tcprow;
                         TcpStatsGather.SetConfiguration(_tcprowOwnerPid, true);
@@ -306,7 +305,7 @@ namespace Ipv4RTTDetector
                 // non-local.
                 foreach (MibTcprowOwnerPid tcprow in tcpConnections)
                 {
-                    if ((long)tcprow.ProcessId == ProgramSettings.Instance.ProcessUid)
+                    if (tcprow.ProcessId == ProgramSettings.Instance.ProcessUid)
                     {
                         var redirectOwner = FindProcessRedirectOwner(tcprow, tcpConnections);
                         if (!IsLoopback(redirectOwner.LocalAddress) && (!IsLoopback(redirectOwner.RemoteAddress)))

@@ -45,7 +45,7 @@ namespace Ipv4RTTDetector.TcpStatsHelpers
 
                 TIpt table = (TIpt)Marshal.PtrToStructure(pTable, typeof(TIpt));
                 // Rows start right after the 4-byte entry count.
-                var rowPtr = (IntPtr)((long)pTable + 4);
+                var rowPtr = pTable + 4;
                 int rowStructSize = Marshal.SizeOf(typeof(TIpr));
                 uint count = (uint)dwNumEntriesField.GetValue(table);
                 tableRows = new TIpr[count];
@@ -53,7 +53,7 @@ namespace Ipv4RTTDetector.TcpStatsHelpers
                 {
                     TIpr tcpRow = (TIpr)Marshal.PtrToStructure(rowPtr, typeof(TIpr));
                     tableRows[i] = tcpRow;
-                    rowPtr = (IntPtr)((long)rowPtr + rowStructSize);
+                    rowPtr += rowStructSize;
                 }
             }
             finally
