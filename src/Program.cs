@@ -47,37 +47,25 @@ namespace Ipv4RTTDetector
                 case 2:
                     var processUidParsed = int.TryParse(args[0], out int processUid);
                     var timeoutCountParsed = int.TryParse(args[1], out int timeout);
-                    var wrong = false;
-                    var wrong2 = false;
                     if (processUidParsed)
                         ProgramSettings.Instance.ProcessUid = processUid;
-                    else
-                        wrong = true;
                     if (timeoutCountParsed)
                         ProgramSettings.Instance.TimeoutForPingCheck = timeout;
-                    else
-                        wrong2 = true;
                     // Throws only when both numbers fail; a single bad value leaves that setting
                     // as it was.
-                    if ((wrong) && (wrong2))
+                    if ((!processUidParsed) && (!timeoutCountParsed))
                         throw new Exception("Smth wrong in args... Repeat pls...");
                     break;
                 case 3:
                     var processUidParsed1 = int.TryParse(args[0], out int processUid1);
                     var timeoutCountParsed1 = int.TryParse(args[1], out int timeout1);
-                    var wrong1 = false;
-                    var wrong21 = false;
                     if (processUidParsed1)
                         ProgramSettings.Instance.ProcessUid = processUid1;
-                    else
-                        wrong1 = true;
                     if (timeoutCountParsed1)
                         ProgramSettings.Instance.TimeoutForPingCheck = timeout1;
-                    else
-                        wrong21 = true;
                     // Parse throws FormatException here, before the combined check runs.
                     ProgramSettings.Instance.RemoteAddress = IPAddress.Parse(args[2]);
-                    if ((wrong1) && (wrong21))
+                    if ((!processUidParsed1) && (!timeoutCountParsed1))
                         throw new Exception("Smth wrong in args... Repeat pls...");
                     break;
             }
