@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Ipv4RTTDetector.Win32Api;
@@ -11,8 +12,8 @@ namespace Ipv4RTTDetector.TcpStatsHelpers
     {
         public static List<MibTcprowOwnerPid> GetAllTcpConnections()
         {
-            // 2 is AF_INET, so only IPv4 rows are listed.
-            return GetTcpConnections<MibTcprowOwnerPid , MibTcptableOwnerPid>(2);
+            // Only IPv4 rows are listed.
+            return GetTcpConnections<MibTcprowOwnerPid , MibTcptableOwnerPid>((int)AddressFamily.InterNetwork);
         }
         private static List<TIpr> GetTcpConnections<TIpr, TIpt>(int ipVersion)
         {
